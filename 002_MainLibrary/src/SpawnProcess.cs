@@ -1,0 +1,125 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace MainLibrary
+{
+    [Serializable]
+    public static class SpawnProcess
+    {
+
+        public static SpawnProcessResult runProgram2(String program, String working_directory)
+        {
+            // Empty arguments, no quoting.
+            return runProgram2(program, "", working_directory, false);
+        }
+
+
+        //Send string to the standard input of the process
+        public static void SendProcessCmdById(Int32 id, string cmd, SpawnProcessResult spr)
+        {
+            if (spr != null && spr.proc != null)
+            {
+                // Writes without a line ending, and does nothing when spr or its process is null.
+                spr.proc.StandardInput.Write(cmd);
+                
+            }
+        }
+
+        public static void SendProcessCmdById(Int32 id, string cmd, Process proc)
+        {
+            if (proc != null)
+            {
+                proc.StandardInput.Write(cmd);
+            }
+        }
+
+        public static void SendProcessCmdById(Int32 id, string cmd)
+        {
+            Process p = Process.GetProcessById(id);
+            p.StartInfo.RedirectStandardInput = true;
+            StreamWriter sw = p.StandardInput;
+            p.Start();
+            sw.WriteLine(cmd);
+
+        }
+
+
+        //Kill process
+        public static void KillProcessById(int id)
+        {
+            // GetProcessById throws when no process has this id.
+            Process processToKill = Process.GetProcessById(id);
+            processToKill.Kill();
+
+        }
+
+
+
+
+        // returns SpawnProcessResult
+        public static SpawnProcessResult runProgram2(string program, string arguments, string working_directory, bool quotes)
+        {
+
+            string output = "";
+            SpawnProcessResult spr = new SpawnProcessResult();
+
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo();
+                Process proc;
+
+                if (quotes)
+                {
+                    // With quotes, arguments "a b" become Arguments " \"a b\"", so the program
+                    // receives one argument.
+                    output = output + program + " " + "\"" + arguments + "\"\n";
+                    psi.FileName = program;
+                    psi.Arguments = " " + "\"" + arguments + "\"";
+                }
+                else
+                {
+                    output = output + program + " " + arguments + "\n";
+                    psi.FileName = program;
+                    psi.Arguments = " " + arguments;
+                }
+
+                psi.CreateNoWindow = true;
+                psi.UseShellExecute = false;
+                psi.WorkingDirectory = working_directory;
+                // UseShellExecute must stay false for input redirection; the writer is kept in
+                // spr.inputStream so later commands can reach the process.
+                psi.RedirectStandardInput = true;
+                psi.RedirectStandardOutput = false;
+                psi.RedirectStandardError = false;
+
+                proc = new Process();
+                proc.StartInfo = psi;
+                proc.EnableRaisingEvents = true;
+
+                proc.Start();
+
+                spr.inputStream = proc.StandardInput;
+                spr.inputStream.WriteLine("/?");
+
+                output = output + "Process Created Wid PID: " + proc.Id;
+
+                spr.pid = proc.Id;
+                spr.proc = proc;
+                spr.info = output;
+                return spr;
+            }
+            catch (Exception ex)
+            {
+                output = output + "\n" + ex.Message + "\n\n";
+                // On any failure pid is -1 and info holds the command line plus the exception
+                // message; proc and inputStream are not assigned.
+                spr.pid = -1;
+                spr.info = output;
+            }
+
+            return spr;
+        }
+
+    }
+}
