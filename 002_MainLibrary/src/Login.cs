@@ -5,7 +5,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Web;
  using ZipBotDll;
- using ExcryptionUtils;
+ using EncryptionUtils;
 
 
 namespace MainLibrary
@@ -36,9 +36,9 @@ namespace MainLibrary
 			{
 				return 0;
 			}
-			EncryptionUtils.EncryptionUtils eu = null;
+			EncryptionUtils eu = null;
 
-			eu = new EncryptionUtils.EncryptionUtils();
+			eu = new EncryptionUtils();
 			
 			string tst = "";
 			tst = sr.ReadLine();
@@ -65,7 +65,7 @@ namespace MainLibrary
 					hash["erroremail"] = sr.ReadLine();
 					hash["impusername"] = sr.ReadLine();
 					hash["imppassword"] = sr.ReadLine();
-					hash["imppassword"] = eu.ByteArrayToStr(((EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
+					hash["imppassword"] = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
 					hash["impdomain"] = sr.ReadLine();
 					hash["forcehttps"] = sr.ReadLine();
 
@@ -126,7 +126,7 @@ namespace MainLibrary
 
 				tst = sr.ReadLine();
 				hash["imppassword"] = tst;
-				hash["imppassword"] = eu.ByteArrayToStr(((EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
+				hash["imppassword"] = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
 
 				tst = sr.ReadLine();
 				hash["impdomain"] = tst;
@@ -313,8 +313,8 @@ namespace MainLibrary
 				  sw.AutoFlush = true;
 				  sw.WriteLine("LOGIN LOG START");
 				  sw.WriteLine("tmp folder is " + Path.GetTempPath());
-				  EncryptionUtils.EncryptionUtils eu = null;
-				  eu = new EncryptionUtils.EncryptionUtils();
+				  EncryptionUtils eu = null;
+				  eu = new EncryptionUtils();
 
 				  GetMssqlData md;
 
@@ -642,12 +642,12 @@ namespace MainLibrary
 					  string tts;
 
 					  tts = ((string)(hash["storagemode"])).ToString();
-					  tts = eu.ByteArrayToStr(((EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
+					  tts = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
 					  tts = ((string)(hash["accesskeyid"])).ToString();
-					  tts = eu.ByteArrayToStr(((EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
+					  tts = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
 					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonkey \"" + tts + "\"\r\n", spr);
 					  tts = ((string)(hash["accessprivatekeyid"])).ToString();
-					  tts = eu.ByteArrayToStr(((EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
+					  tts = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
 					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonprivatekey \"" + tts + "\"\r\n", spr);
 					  tts = ((string)(hash["bucket"])).ToString();
 					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonbucket \"" + tts + "\"\r\n", spr);

@@ -11,7 +11,7 @@ namespace MainLibrary
     [Serializable()]
     public static class Utility
     {
-        public enum DatabaseTypes { MSSQL2000, MSSQL2005Express, MSSQL2005, MSSQL2008Express, MSSQL2008 }
+        public enum DatabaseTypes { SqlServer2000, SqlServer2005Express, SqlServer2005, SqlServer2008Express, SqlServer2008 }
 
         public static bool TrialExpired(string binDir)
         {
@@ -142,10 +142,10 @@ namespace MainLibrary
             string connStr = null;
             switch(dbt)
             {
-                case DatabaseTypes.MSSQL2000:
+                case DatabaseTypes.SqlServer2000:
                     connStr = "DATA SOURCE=" + server + ";User ID=" + username + ";Password=" + password + ";DATABASE=" + database + ";";
                     break;
-                case DatabaseTypes.MSSQL2005Express:
+                case DatabaseTypes.SqlServer2005Express:
                     bool addExpress = false;
                     if(server.ToUpper().IndexOf("\\SQLEXPRESS") == -1) //if no sqlexpress add it
                     {
@@ -156,10 +156,10 @@ namespace MainLibrary
                     else
                         connStr = "DATA SOURCE=" + server + ";User ID=" + username + ";Password=" + password + ";DATABASE=" + database + ";";
                     break;
-                case DatabaseTypes.MSSQL2005:
+                case DatabaseTypes.SqlServer2005:
                     connStr = "DATA SOURCE=" + server + ";User ID=" + username + ";Password=" + password + ";DATABASE=" + database + ";";
                     break;
-                case DatabaseTypes.MSSQL2008Express:
+                case DatabaseTypes.SqlServer2008Express:
                     addExpress = false;
                     if (server.ToUpper().IndexOf("\\SQLEXPRESS") == -1) //if no sqlexpress add it
                     {
@@ -170,7 +170,7 @@ namespace MainLibrary
                     else
                         connStr = "DATA SOURCE=" + server + ";User ID=" + username + ";Password=" + password + ";DATABASE=" + database + ";";
                     break;
-                case DatabaseTypes.MSSQL2008:
+                case DatabaseTypes.SqlServer2008:
                     connStr = "DATA SOURCE=" + server + ";User ID=" + username + ";Password=" + password + ";DATABASE=" + database + ";";
                     break;
             }

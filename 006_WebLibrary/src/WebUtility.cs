@@ -52,7 +52,7 @@ namespace WebLibrary
                 ret = ret + "0.00";
 
             if (ret.Length - ret.IndexOf(".") > 2)
-                ret = ret.Substring(0, ret.Length - ret.IndexOf("."));
+                ret = ret.Substring(0, ret.IndexOf(".") == -1 ? ret.Length : ret.IndexOf(".") + 3);
 
             return ret;
         }

@@ -8,27 +8,6 @@ using Microsoft.Win32;
 
 namespace ZipBotDll
 {
-	public class ActionIncrementEventArgs : EventArgs
-	{
-		public int pos;
-		public string fName;
-
-		public ActionIncrementEventArgs(int Pos, string fname)
-		{
-			this.fName = fname;
-			this.pos = Pos;
-		}
-	}
-	public class ActionMaxEventArgs : EventArgs
-	{
-		public int max;
-
-		public ActionMaxEventArgs(int NumOfFiles)
-		{
-			this.max = NumOfFiles;
-		}
-	}
-
 	public class PurchaseDialog : Form
 	{
         private Panel panel = null;

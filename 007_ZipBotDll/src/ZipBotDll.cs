@@ -859,8 +859,8 @@ namespace ZipBotDll
         /// </summary>
         private static bool IsWithinFolder(string folder, string candidate)
         {
-            string root = Path.GetFullPath(folder).TrimEnd('\\', '/') + "\\";
-            string full = Path.GetFullPath(candidate);
+            string root = Path.GetFullPath(folder.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(candidate.Replace('\\', Path.DirectorySeparatorChar));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
