@@ -562,7 +562,7 @@ namespace ZipBotDll
                             compMax += Directory.GetFiles(compressFiles[fC], "*.*", SearchOption.AllDirectories).Length;
                             // Folder entries end with "/" after the slash swap, which is how zip
                             // marks a directory entry.
-                            tmpName = compressFiles[fC].Replace(dirLocation + "\\", null) + "\\";
+                            tmpName = compressFiles[fC].Replace(dirLocation + Path.DirectorySeparatorChar, null) + "\\";
                             tmpName = tmpName.Replace("\\", "/");
                             //add the directory to the archive
                             ZipEntry entry = new ZipEntry(tmpName);
@@ -574,7 +574,7 @@ namespace ZipBotDll
                             //process the subdirectories
                             for (int i = dirList.Length - 1; i >= 0; i--)
                             {
-                                tmpName = dirList[i].Replace(dirLocation + "\\", null) + "\\";
+                                tmpName = dirList[i].Replace(dirLocation + Path.DirectorySeparatorChar, null) + "\\";
                                 tmpName = tmpName.Replace("\\", "/");
                                 //add the subdirectory to the archive
                                 entry = new ZipEntry(tmpName);
@@ -644,7 +644,7 @@ namespace ZipBotDll
                         //add these items to the archive
                         foreach (string item in list)
                         {
-                            string currentItem = item.Replace(dirLocation + "\\", null);
+                            string currentItem = item.Replace(dirLocation + Path.DirectorySeparatorChar, null);
 
 
 
