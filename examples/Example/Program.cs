@@ -31,8 +31,21 @@ namespace Example
                         rest[0], rest[1], rest[2], rest[3], rest[4], rest[5], rest[6], rest[7], rest[8]);
                     Console.WriteLine("check sum: " + profile.GetCheckSum());
                     return 0;
+                case "store":
+                    // store FILE.dat PIN ANSWER x9: write the profile with TheVault2DataStore, read it back
+                    string[] a = rest.Skip(2).ToArray();
+                    net.welvevel.DataStore.Profile written = net.welvevel.WebPassProCore.WebPassPro2DataFactory.CreateWebPassProData(
+                        a[0], a[1], a[2], a[3], a[4], a[5], a[6], a[7], a[8]), read = new net.welvevel.DataStore.Profile();
+                    written.SetPinNbr(rest[1]);
+                    net.welvevel.Encryption.SimpleEncryptionRoutine key = new net.welvevel.Encryption.SimpleEncryptionRoutine("Example");
+                    new net.welvevel.DataStore.TheVault2DataStore(key, rest[0], written).WriteDataStore();
+                    net.welvevel.DataStore.TheVault2DataStore store = new net.welvevel.DataStore.TheVault2DataStore(key, rest[0], read);
+                    bool ok = store.ReadDataStore();
+                    Console.WriteLine("read: " + ok + " " + store.GetMessage());
+                    Console.WriteLine("check sum: " + read.GetCheckSum() + ", pin: " + read.GetPinNbr());
+                    return ok ? 0 : 1;
             }
-            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9");
+            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9 | store FILE.dat PIN ANSWER x9");
             return 1;
         }
 
