@@ -128,7 +128,14 @@ namespace MainLibrary
         public static void Email(string strFrom, string strTo, string strMesg, string strSubj, string host)
         {
             SmtpClient sc = new SmtpClient(host);
-            sc.UseDefaultCredentials = true;
+            try
+            {
+                sc.UseDefaultCredentials = true;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no Windows default credentials: the mail goes without them
+            }
 
             MailMessage msg = new MailMessage(strFrom, strTo, strSubj, strMesg);
             msg.IsBodyHtml = true;
