@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Data;
+using System.IO;
 using System.Linq;
 
 namespace Example
@@ -31,8 +34,23 @@ namespace Example
                         rest[0], rest[1], rest[2], rest[3], rest[4], rest[5], rest[6], rest[7], rest[8]);
                     Console.WriteLine("check sum: " + profile.GetCheckSum());
                     return 0;
+                case "login":
+                    // login CONNSTR.OCX USERNAME: the user's vault started, then stopped
+                    Hashtable hash = new Hashtable();
+                    MainLibrary.Login.loadStaticData(hash, new StreamReader(rest[0]));
+                    DataSet user = ((MainLibrary.GetMssqlData)hash["getmssqldata"]).getMssqlData(
+                        "SELECT * FROM \"USERS\" WHERE \"username\"='" + rest[1].Replace("'", "''") + "'");
+                    int done = MainLibrary.Login.processUserInfo(user, hash, new Hashtable());
+                    Console.WriteLine("processUserInfo: " + done);
+                    Console.WriteLine("vault pid: " + (hash["spr"] as MainLibrary.SpawnProcessResult)?.pid);
+                    Console.WriteLine("account_capacity: " + hash["account_capacity"]);
+                    Console.WriteLine("storage_size: " + hash["storage_size"]);
+                    Console.WriteLine("passwordexpired: " + hash["passwordexpired"]);
+                    hash["kill_username"] = rest[1];
+                    Console.WriteLine("overwriteBinFolder: " + MainLibrary.Login.overwriteBinFolder(user, hash, null, null));
+                    return done == 1 ? 0 : 1;
             }
-            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9");
+            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9 | login CONNSTR.OCX USERNAME");
             return 1;
         }
 
