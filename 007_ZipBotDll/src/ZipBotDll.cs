@@ -206,14 +206,14 @@ namespace ZipBotDll
             {
                 //search for the serialized key
                 baseKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + Manufacturer + "\\" + ProductName, true);
-                v = baseKey.GetValue("SKEY");
+                v = baseKey == null ? null : baseKey.GetValue("SKEY");
                 if (v == null)
                 {
                     trial = true;
 
 
                     baseKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + Manufacturer, true);
-                    v = baseKey.GetValue("SKEY");
+                    v = baseKey == null ? null : baseKey.GetValue("SKEY");
 
                     if (v == null)
                     {
@@ -324,9 +324,8 @@ namespace ZipBotDll
             }
             catch (Exception exc)
             {
-                // Any failure, such as a missing registry key where OpenSubKey returns null,
-                // leaves the tool in trial mode with trialover false. Errors never lock the user
-                // out.
+                // Any failure, such as an SKEY that does not decode, leaves the tool in trial
+                // mode with trialover false. Errors never lock the user out.
                 wr(exc.Message);
                 wr(exc.StackTrace);
                 trialover = false;
@@ -348,14 +347,14 @@ namespace ZipBotDll
             {
                 //search for the serialized key
                 baseKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + Manufacturer + "\\" + ProductName, true);
-                v = baseKey.GetValue("SKEY");
+                v = baseKey == null ? null : baseKey.GetValue("SKEY");
                 if (v == null)
                 {
                     trial = true;
 
 
                     baseKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + Manufacturer, true);
-                    v = baseKey.GetValue("SKEY");
+                    v = baseKey == null ? null : baseKey.GetValue("SKEY");
 
                     if (v == null)
                     {
