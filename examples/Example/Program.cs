@@ -31,8 +31,17 @@ namespace Example
                         rest[0], rest[1], rest[2], rest[3], rest[4], rest[5], rest[6], rest[7], rest[8]);
                     Console.WriteLine("check sum: " + profile.GetCheckSum());
                     return 0;
+                case "dialog":
+                    // dialog: CheckTrial, then the licence prompt for that ZipBotLib (needs a display)
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE").Close();   // as on Windows
+                    ZipBotDll.ZipBotLib lib = new ZipBotDll.ZipBotLib();
+                    lib.CheckTrial();
+                    Console.WriteLine("trial: " + lib.trial + ", uses left: " + lib.uses + ", trial over: " + lib.trialover);
+                    System.Windows.Forms.Application.Run(new ZipBotDll.PurchaseDialog(lib));
+                    Console.WriteLine("trial: " + lib.trial);
+                    return 0;
             }
-            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9");
+            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9 | dialog");
             return 1;
         }
 
