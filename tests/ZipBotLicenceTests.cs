@@ -91,12 +91,12 @@ public class ZipBotLicenceTests : IDisposable
     [Fact]
     public void PurchaseDialogSavesAKeyRefusesAnEmptyOneAndOpensTheStore()
     {
-        string stubs = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs")))
-            stubs = Path.GetDirectoryName(stubs);
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs")))
+            root = Path.GetDirectoryName(root);
         string log = Path.GetTempFileName();
         string path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "iexplore") + ":" + path);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "iexplore") + Path.PathSeparator + path);
         Environment.SetEnvironmentVariable("IEXPLORE_LOG", log);
         try
         {
