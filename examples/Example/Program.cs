@@ -65,8 +65,17 @@ namespace Example
                     hash["kill_username"] = rest[1];
                     Console.WriteLine("overwriteBinFolder: " + MainLibrary.Login.overwriteBinFolder(user, hash, null, null));
                     return done == 1 ? 0 : 1;
+                case "dialog":
+                    // dialog: CheckTrial, then the licence prompt for that ZipBotLib (needs a display)
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE").Close();   // as on Windows
+                    ZipBotDll.ZipBotLib lib = new ZipBotDll.ZipBotLib();
+                    lib.CheckTrial();
+                    Console.WriteLine("trial: " + lib.trial + ", uses left: " + lib.uses + ", trial over: " + lib.trialover);
+                    System.Windows.Forms.Application.Run(new ZipBotDll.PurchaseDialog(lib));
+                    Console.WriteLine("trial: " + lib.trial);
+                    return 0;
             }
-            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9 | store FILE.dat PIN ANSWER x9 | login CONNSTR.OCX USERNAME");
+            Console.WriteLine("usage: Example empty TEXT | zip DEST FILE... | unzip DEST ARCHIVE.zip... | dbprofiles FILE.xml | webpass ANSWER x9 | store FILE.dat PIN ANSWER x9 | login CONNSTR.OCX USERNAME | dialog");
             return 1;
         }
 
