@@ -13,8 +13,7 @@ using Xunit;
 // in examples/web under fastcgi-mono-server4 behind lighttpd, as the README starts them.
 public class GlobalPageTests : IDisposable
 {
-    static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    static readonly string Web = Path.Combine(Root, "examples/web");
+    static readonly string Web = Path.Combine(TestDirs.Root, "examples/web");
     readonly List<Process> procs = new List<Process>();
     readonly string run = Path.Combine(Path.GetTempPath(), "globalpage-" + Guid.NewGuid().ToString("N"));
     string Log => Path.Combine(run, "c:/temp/global_page_error.txt");
@@ -46,19 +45,10 @@ public class GlobalPageTests : IDisposable
         catch (SocketException) { return false; }
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     StringBuilder StartSmtp()
     {
         var mails = new StringBuilder();
-        Start("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25", Root, mails);
+        Start("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25", TestDirs.Root, mails);
         WaitFor(() => Listens(25));
         return mails;
     }
@@ -73,10 +63,10 @@ public class GlobalPageTests : IDisposable
     int StartSite()
     {
         Directory.CreateDirectory(Path.Combine(Web, "bin"));
-        foreach (var f in Directory.GetFiles(Path.Combine(Root, "002_MainLibrary/bin/Debug/net48"), "*.dll"))
+        foreach (var f in Directory.GetFiles(Path.Combine(TestDirs.Root, "002_MainLibrary/bin/Debug/net48"), "*.dll"))
             File.Copy(f, Path.Combine(Web, "bin", Path.GetFileName(f)), true);
         Directory.CreateDirectory(Path.Combine(run, "c:/temp"));
-        int web = FreePort(), fcgi = FreePort();
+        int web = TestDirs.FreePort(), fcgi = TestDirs.FreePort();
         Start("fastcgi-mono-server4", "/applications=/:" + Web + " /socket=tcp:127.0.0.1:" + fcgi, run, new StringBuilder());
         WaitFor(() => Listens(fcgi));
         Start("lighttpd", "-D -f lighttpd.conf", Web, new StringBuilder(), "WEB_PORT=" + web, "FCGI_PORT=" + fcgi);

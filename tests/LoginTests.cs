@@ -10,7 +10,6 @@ using Xunit;
 
 public class LoginTests
 {
-    private static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "login-" + Guid.NewGuid().ToString("N"))).FullName;
 
     // The vault process is named after the user: a name no other run's vault has.
     private static string NewUser() => "lg" + Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -18,7 +17,7 @@ public class LoginTests
     /// <summary>stubs/layout.sh for the stand-in's port, in the working folder (c:/temp).</summary>
     private static string Layout(string dir, int port)
     {
-        Process p = Process.Start(new ProcessStartInfo("bash", "\"" + SqlServerStandIn.Root + "/stubs/layout.sh\" \"" + dir + "\" " + port) { UseShellExecute = false });
+        Process p = Process.Start(new ProcessStartInfo("bash", "\"" + TestDirs.Root + "/stubs/layout.sh\" \"" + dir + "\" " + port) { UseShellExecute = false });
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
         return Path.Combine(dir, "connstr.ocx");
@@ -42,7 +41,7 @@ public class LoginTests
     [Fact]
     public void LoadStaticDataReadsVersion2AndVersion1()
     {
-        string dir = TempDir();
+        string dir = TestDirs.New();
         try
         {
             Hashtable hash = Settings(Layout(dir, 1433));
@@ -79,7 +78,7 @@ public class LoginTests
     [Fact]
     public void ProcessUserInfoStartsTheVaultAndOverwriteBinFolderStopsIt()
     {
-        string dir = TempDir(), user = NewUser(), home = Path.Combine(dir, "users", user);
+        string dir = TestDirs.New(), user = NewUser(), home = Path.Combine(dir, "users", user);
         using (SqlServerStandIn sql = new SqlServerStandIn())
         try
         {
@@ -145,8 +144,8 @@ public class LoginTests
     [Fact]
     public void SpawnProcessStartsFeedsAndKillsTheVault()
     {
-        string dir = TempDir();
-        SpawnProcessResult spr = SpawnProcess.runProgram2(SqlServerStandIn.Root + "/stubs/bin/thevault3cmdline.exe", "\"admin\" \"debug\"", dir, false);
+        string dir = TestDirs.New();
+        SpawnProcessResult spr = SpawnProcess.runProgram2(TestDirs.Root + "/stubs/bin/thevault3cmdline.exe", "\"admin\" \"debug\"", dir, false);
         try
         {
             SpawnProcess.SendProcessCmdById(spr.pid, "startScan\r\n", spr);

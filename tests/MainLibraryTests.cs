@@ -105,13 +105,3 @@ public class MainLibraryTests
         Assert.Equal("R3LDvMOfZQ==", eu.Base64Encode("Grüße"));
     }
 }
-
-static class TestDirs
-{
-    public static string New()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-}

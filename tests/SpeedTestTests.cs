@@ -13,15 +13,6 @@ public class SpeedTestTests
 {
     static readonly byte[] Data = Encoding.ASCII.GetBytes("round trip");
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static TcpClient Connect(int port) => new TcpClient("127.0.0.1", port) { ReceiveTimeout = 20000 };
 
     // Sends the bytes and reads the same number back, leaving the connection open.
@@ -75,7 +66,7 @@ public class SpeedTestTests
     [Fact]
     public void SpeedTestExeEchoesThenShowsTheServedConnectionAndQuits()
     {
-        int port = FreePort();
+        int port = TestDirs.FreePort();
         var p = Process.Start(new ProcessStartInfo("mono", Bin("SpeedTestExe.exe") + " " + port)
         { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
         try
@@ -132,7 +123,7 @@ public class SpeedTestTests
     // A SpeedTest on a free port, stopped and its debug file gone afterwards.
     static void WithServer(Action<SpeedTest, int> test)
     {
-        int port = FreePort();
+        int port = TestDirs.FreePort();
         var st = new SpeedTest(port, "SpeedTestTests");
         st.Start();
         try

@@ -11,18 +11,14 @@ using System.Net.Sockets;
 /// </summary>
 public sealed class SqlServerStandIn : IDisposable
 {
-    public static readonly string Root = FindRoot();
     public readonly string Db = Path.Combine(Path.GetTempPath(), "vault-" + Guid.NewGuid().ToString("N") + ".db");
     public readonly int Port;
     private readonly Process proc;
 
     public SqlServerStandIn()
     {
-        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        Port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        proc = Python(Root + "/stubs/SqlServer/sqlserver.py", "--port", Port, "--db", Db, "--schema", Root + "/002_MainLibrary/sql/schema.sql");
+        Port = TestDirs.FreePort();
+        proc = Python(TestDirs.Root + "/stubs/SqlServer/sqlserver.py", "--port", Port, "--db", Db, "--schema", TestDirs.Root + "/002_MainLibrary/sql/schema.sql");
         if (proc.StandardOutput.ReadLine() == null)
             throw new Exception("sqlserver.py did not start");
     }
@@ -54,13 +50,5 @@ public sealed class SqlServerStandIn : IDisposable
             UseShellExecute = false,
             RedirectStandardOutput = true
         });
-    }
-
-    private static string FindRoot()
-    {
-        string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Security.sln")))
-            dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-        return dir;
     }
 }

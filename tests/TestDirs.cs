@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+// What several test classes share: new temporary folders, free loopback ports and the checkout.
+static class TestDirs
+{
+    public static readonly string Root = FindRoot();
+
+    public static string New()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private static string FindRoot()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Security.sln")))
+            dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        return dir;
+    }
+}
