@@ -39,17 +39,11 @@ public class GlobalPageTests : IDisposable
         Assert.True(done());
     }
 
-    static bool Listens(int port)
-    {
-        try { new TcpClient("127.0.0.1", port).Close(); return true; }
-        catch (SocketException) { return false; }
-    }
-
     StringBuilder StartSmtp()
     {
         var mails = new StringBuilder();
         Start("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25", TestDirs.Root, mails);
-        WaitFor(() => Listens(25));
+        WaitFor(() => TestDirs.Listens(25));
         return mails;
     }
 
@@ -68,9 +62,9 @@ public class GlobalPageTests : IDisposable
         Directory.CreateDirectory(Path.Combine(run, "c:/temp"));
         int web = TestDirs.FreePort(), fcgi = TestDirs.FreePort();
         Start("fastcgi-mono-server4", "/applications=/:" + Web + " /socket=tcp:127.0.0.1:" + fcgi, run, new StringBuilder());
-        WaitFor(() => Listens(fcgi));
+        WaitFor(() => TestDirs.Listens(fcgi));
         Start("lighttpd", "-D -f lighttpd.conf", Web, new StringBuilder(), "WEB_PORT=" + web, "FCGI_PORT=" + fcgi);
-        WaitFor(() => Listens(web));
+        WaitFor(() => TestDirs.Listens(web));
         return web;
     }
 

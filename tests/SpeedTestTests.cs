@@ -34,12 +34,6 @@ public class SpeedTestTests
         return nothingMore;
     }
 
-    static bool Refused(int port)
-    {
-        try { Connect(port).Close(); return false; }
-        catch (SocketException) { return true; }
-    }
-
     static bool Free(int port)
     {
         try { var l = new TcpListener(IPAddress.Any, port); l.Start(); l.Stop(); return true; }
@@ -99,7 +93,7 @@ public class SpeedTestTests
         { UseShellExecute = false });
         try
         {
-            for (int i = 0; i < 200 && Refused(49986); i++)
+            for (int i = 0; i < 200 && !TestDirs.Listens(49986); i++)
                 Thread.Sleep(100);
             TcpClient c = Connect(49986);
             Assert.Equal(Data, Send(c, Data));
@@ -107,9 +101,9 @@ public class SpeedTestTests
             // mono-service runs OnStop on SIGTERM; the process itself lingers until the monitor
             // thread's 30 s sleep ends, so the closed port is what shows the stop.
             Process.Start("kill", "-TERM " + svc.Id).WaitForExit();
-            for (int i = 0; i < 100 && !Refused(49986); i++)
+            for (int i = 0; i < 100 && TestDirs.Listens(49986); i++)
                 Thread.Sleep(100);
-            Assert.True(Refused(49986));
+            Assert.False(TestDirs.Listens(49986));
         }
         finally
         {
@@ -162,7 +156,7 @@ public class SpeedTestTests
         Assert.False(st.GetShuttingDown());
         st.Stop();
         Assert.True(st.GetShuttingDown());
-        Assert.True(Refused(port));
+        Assert.False(TestDirs.Listens(port));
         Assert.Equal(0, c.GetStream().Read(new byte[1], 0, 1));
     });
 }

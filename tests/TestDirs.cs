@@ -24,6 +24,12 @@ static class TestDirs
         return port;
     }
 
+    public static bool Listens(int port)
+    {
+        try { new TcpClient("127.0.0.1", port).Close(); return true; }
+        catch (SocketException) { return false; }
+    }
+
     private static string FindRoot()
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
