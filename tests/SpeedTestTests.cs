@@ -149,6 +149,22 @@ public class SpeedTestTests
     });
 
     [Fact]
+    public void AClientThatResetsAtOnceLeavesTheServerServingTheNext() => WithServer((st, port) =>
+    {
+        var reset = new TcpClient { LingerState = new LingerOption(true, 0) };
+        reset.Connect(IPAddress.Loopback, port);
+        reset.Close();
+        TcpClient next = Connect(port);
+        Assert.Equal(Data, Send(next, Data));
+        Assert.True(Finish(next));
+        // The reset connection still counts: its line is written beside the next one's.
+        st.CloseDebugFile();
+        string[] lines = File.ReadAllLines(Log("SpeedTestTests", port));
+        Assert.Equal(2, lines.Length);
+        Assert.Contains(lines, l => l.Contains(" 0 bytes "));
+    });
+
+    [Fact]
     public void StopClosesThePortAndTheOpenConnections() => WithServer((st, port) =>
     {
         TcpClient c = Connect(port);

@@ -119,11 +119,12 @@ namespace SpeedTestDll
 
         private void Serve(TcpClient client)
         {
-            string who = client.Client.RemoteEndPoint.ToString();
+            string who = "?";
             Stopwatch watch = Stopwatch.StartNew();
             long count = 0;
             try
             {
+                who = client.Client.RemoteEndPoint.ToString(); // throws once the client has reset
                 NetworkStream stream = client.GetStream();
                 byte[] buffer = new byte[65536];
                 int n;
