@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using MainLibrary;
 using Xunit;
 
@@ -32,24 +31,17 @@ public class GlobalPageTests : IDisposable
         return p;
     }
 
-    static void WaitFor(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++)
-            Thread.Sleep(100);
-        Assert.True(done());
-    }
-
     StringBuilder StartSmtp()
     {
         var mails = new StringBuilder();
         Start("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:25", TestDirs.Root, mails);
-        WaitFor(() => TestDirs.Listens(25));
+        TestDirs.WaitFor(() => TestDirs.Listens(25));
         return mails;
     }
 
     static string WaitForMail(StringBuilder mails)
     {
-        WaitFor(() => { lock (mails) return mails.ToString().Contains("END MESSAGE"); });
+        TestDirs.WaitFor(() => { lock (mails) return mails.ToString().Contains("END MESSAGE"); });
         lock (mails) return mails.ToString();
     }
 
@@ -62,9 +54,9 @@ public class GlobalPageTests : IDisposable
         Directory.CreateDirectory(Path.Combine(run, "c:/temp"));
         int web = TestDirs.FreePort(), fcgi = TestDirs.FreePort();
         Start("fastcgi-mono-server4", "/applications=/:" + Web + " /socket=tcp:127.0.0.1:" + fcgi, run, new StringBuilder());
-        WaitFor(() => TestDirs.Listens(fcgi));
+        TestDirs.WaitFor(() => TestDirs.Listens(fcgi));
         Start("lighttpd", "-D -f lighttpd.conf", Web, new StringBuilder(), "WEB_PORT=" + web, "FCGI_PORT=" + fcgi);
-        WaitFor(() => TestDirs.Listens(web));
+        TestDirs.WaitFor(() => TestDirs.Listens(web));
         return web;
     }
 

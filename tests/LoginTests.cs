@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using MainLibrary;
 using Xunit;
 
@@ -33,8 +32,7 @@ public class LoginTests
     private static string WaitForLog(string dir, string last)
     {
         string log = Path.Combine(dir, "vault.log");
-        for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(last + "\n")); i++)
-            Thread.Sleep(100);
+        TestDirs.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains(last + "\n"));
         return File.ReadAllText(log);
     }
 
@@ -129,7 +127,7 @@ public class LoginTests
             hash["storagemode"] = new MainLibrary.EncryptionUtils().EncodeUrlEncodedStringB("amazon");
             Assert.Equal(1, Login.processUserInfo(row(), hash, new Hashtable()));
             Assert.NotEqual(spr.pid, ((SpawnProcessResult)hash["spr"]).pid);
-            log = WaitForLog(home, "threaded on\nthreaded on");
+            log = WaitForLog(home, "amazons3 on\nstartScan\nthreaded on");
             Assert.EndsWith("amazons3 on\nstartScan\nthreaded on\n", log);
             Assert.Equal(2, log.Split('\n').Count(l => l.StartsWith("SetMssqlConn")));
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using SpeedTestDll;
 using Xunit;
@@ -93,17 +92,14 @@ public class SpeedTestTests
         { UseShellExecute = false });
         try
         {
-            for (int i = 0; i < 200 && !TestDirs.Listens(49986); i++)
-                Thread.Sleep(100);
+            TestDirs.WaitFor(() => TestDirs.Listens(49986));
             TcpClient c = Connect(49986);
             Assert.Equal(Data, Send(c, Data));
             Assert.True(Finish(c));
             // mono-service runs OnStop on SIGTERM; the process itself lingers until the monitor
             // thread's 30 s sleep ends, so the closed port is what shows the stop.
             Process.Start("kill", "-TERM " + svc.Id).WaitForExit();
-            for (int i = 0; i < 100 && TestDirs.Listens(49986); i++)
-                Thread.Sleep(100);
-            Assert.False(TestDirs.Listens(49986));
+            TestDirs.WaitFor(() => !TestDirs.Listens(49986));
         }
         finally
         {

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using Xunit;
 
-// What several test classes share: new temporary folders, free loopback ports and the checkout.
+// What several test classes share: new temporary folders, free loopback ports, the checkout and
+// waiting for a condition.
 static class TestDirs
 {
     public static readonly string Root = FindRoot();
@@ -28,6 +31,14 @@ static class TestDirs
     {
         try { new TcpClient("127.0.0.1", port).Close(); return true; }
         catch (SocketException) { return false; }
+    }
+
+    // Checks every 100 ms for up to 30 s, then asserts the condition.
+    public static void WaitFor(Func<bool> done)
+    {
+        for (int i = 0; i < 300 && !done(); i++)
+            Thread.Sleep(100);
+        Assert.True(done());
     }
 
     private static string FindRoot()

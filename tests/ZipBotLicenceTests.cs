@@ -107,8 +107,7 @@ public class ZipBotLicenceTests : IDisposable
                 dialog.ShowDialog();
             Assert.Equal(new[] { "You have only (50) ZipBot uses left !!", "The license key is empty." }, boxes.Texts);
             Assert.Null(Value(ZipBotKey, "SKEY"));
-            for (int i = 0; i < 50 && new FileInfo(log).Length == 0; i++)
-                System.Threading.Thread.Sleep(100);
+            TestDirs.WaitFor(() => new FileInfo(log).Length > 0);
             Assert.Equal("http://www.welvevel.example/zipbot.html\n", File.ReadAllText(log));
 
             boxes.Steps(d => d.Controls[0].Controls.OfType<TextBox>().Single().Text = "ABCD-1234", d => d.Press("Save Key"));
