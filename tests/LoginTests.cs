@@ -147,7 +147,9 @@ public class LoginTests
         try
         {
             SpawnProcess.SendProcessCmdById(spr.pid, "startScan\r\n", spr);
-            Assert.Equal("/?\nstartScan\n", WaitForLog(dir, "startScan"));
+            // The id alone reaches the same input; nothing else is written to it.
+            SpawnProcess.SendProcessCmdById(spr.pid, "threaded on");
+            Assert.Equal("startScan\nthreaded on\n", WaitForLog(dir, "threaded on"));
             SpawnProcess.KillProcessById(spr.pid);
             Assert.True(spr.proc.WaitForExit(5000));
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 
@@ -7,6 +8,9 @@ namespace MainLibrary
     [Serializable]
     public static class SpawnProcess
     {
+        // The input of each program that runProgram2 started, by process id, until it exits: a
+        // process found by its id alone has no input that can be written to.
+        private static readonly Hashtable inputs = Hashtable.Synchronized(new Hashtable());
 
         public static SpawnProcessResult runProgram2(String program, String working_directory)
         {
@@ -36,10 +40,7 @@ namespace MainLibrary
 
         public static void SendProcessCmdById(Int32 id, string cmd)
         {
-            Process p = Process.GetProcessById(id);
-            p.StartInfo.RedirectStandardInput = true;
-            StreamWriter sw = p.StandardInput;
-            p.Start();
+            StreamWriter sw = (StreamWriter)inputs[id];
             sw.WriteLine(cmd);
 
         }
@@ -100,7 +101,8 @@ namespace MainLibrary
                 proc.Start();
 
                 spr.inputStream = proc.StandardInput;
-                spr.inputStream.WriteLine("/?");
+                inputs[proc.Id] = spr.inputStream;
+                proc.Exited += (sender, e) => inputs.Remove(((Process)sender).Id);
 
                 output = output + "Process Created Wid PID: " + proc.Id;
 
