@@ -54,6 +54,8 @@ public class WebLibraryTests
         Assert.Equal("12.34", WebUtility.FormatCurrency("12.345"));
         Assert.Equal("12.00", WebUtility.FormatCurrency("12.00"));
         Assert.Equal("1234", WebUtility.FormatCurrency("1234"));
+        Assert.Equal("5", WebUtility.FormatCurrency("5"));
+        Assert.Equal("0.00", WebUtility.FormatCurrency(""));
 
         Assert.True(WebUtility.CheckExpirationDateMMYY("1/27"));
         Assert.True(WebUtility.CheckExpirationDateMMYY("01/2027"));

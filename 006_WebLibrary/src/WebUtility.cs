@@ -42,13 +42,12 @@ namespace WebLibrary
             // unchanged; the checks below pad and trim that text.
             string ret = string.Format("{0:$##,###.##}", s);
 
-            // With no "." IndexOf is -1, so this test is true whenever Length is 1 or less.
-            if (ret.Length - ret.IndexOf(".") <= 2)
+            // Pads one decimal to two; an amount with no "." is left as it is.
+            if (ret.IndexOf(".") != -1 && ret.Length - ret.IndexOf(".") <= 2)
                 ret = ret + "0";
 
-            // A single character left here means the input was empty and only the appended "0"
-            // remains.
-            if (ret.Length == 1)
+            // An empty input is zero.
+            if (ret.Length == 0)
                 ret = ret + "0.00";
 
             if (ret.Length - ret.IndexOf(".") > 2)
