@@ -667,6 +667,7 @@ namespace ZipBotDll
                                 //check for on cancel
                                 if (compStop == true)
                                 {
+                                    fs.Close();
                                     s.Finish();
                                     s.Close();
                                     if (OnCompEnd != null)
