@@ -59,8 +59,13 @@ public class DataStoreTests : IDisposable
         Assert.Equal(written.GetData(), set.GetData());
         Assert.Equal(written.GetCheckSum(), set.GetCheckSum());
 
-        // A later record overrides an earlier one: as if written by another user, or on another machine.
+        // A save or conversion whose new file cannot be written (a full disk) leaves the file as it was.
         byte[] file = File.ReadAllBytes(Dat);
+        System.Diagnostics.Process.Start("ln", "-s /dev/full " + Dat + ".tmp").WaitForExit();
+        Assert.IsAssignableFrom<IOException>(Xunit.Record.Exception(() => { writer.WriteDataStore(); }));
+        Assert.Equal(file, File.ReadAllBytes(Dat));
+
+        // A later record overrides an earlier one: as if written by another user, or on another machine.
         File.WriteAllBytes(Dat, file.Concat(Record((int)DatStore.Username, "someone")).ToArray());
         reader = Store(kind, Dat, Reader());
         Assert.False((bool)reader.ReadDataStore());
@@ -72,6 +77,11 @@ public class DataStoreTests : IDisposable
         // The old format: every value as 8 bytes, so the first tag reads as a zero long.
         File.WriteAllBytes(Dat, Enumerable.Range(0, file.Length / 4).SelectMany(i => BitConverter.GetBytes((long)BitConverter.ToInt32(file, 4 * i))).ToArray());
         dynamic old = Store(kind, Dat, Reader());
+        byte[] oldFile = File.ReadAllBytes(Dat);
+        System.Diagnostics.Process.Start("ln", "-s /dev/full " + Dat + ".new").WaitForExit();
+        Assert.IsAssignableFrom<IOException>(Xunit.Record.Exception(() => { old.ConvertDatFile(); }));
+        Assert.Equal(oldFile, File.ReadAllBytes(Dat));
+        File.Delete(Dat + ".new");
         Assert.True((bool)old.ConversionNeeded());
         Assert.True((bool)old.ConvertDatFile());
         Assert.Equal(file, File.ReadAllBytes(Dat));

@@ -370,11 +370,7 @@ namespace net.welvevel.DataStore
 					file.Close();
 				}
 				catch{}
-				try
-				{
-					bwtr.Close();
-				}
-				catch{}
+				bwtr.Close();
 				try
 				{
 					outFile.Close();
@@ -795,12 +791,8 @@ namespace net.welvevel.DataStore
 
 				SaveDataStore(bw.BaseStream);
 
-				try
-				{
-					bw.Flush();
-					bw.Close();
-				}
-				catch{}
+				bw.Flush();
+				bw.Close();
 				try
 				{
 					// Must finish before the original is deleted. Otherwise the replacement could

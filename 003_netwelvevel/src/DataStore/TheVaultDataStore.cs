@@ -472,13 +472,7 @@ namespace net.welvevel.DataStore
 				{
 				}
 				
-				try
-				{
-					bw.Close ();
-				}
-				catch
-				{
-				}
+				bw.Close ();
 				
 				try
 				{
@@ -919,15 +913,8 @@ namespace net.welvevel.DataStore
 				
 				SaveDataStore (bw.BaseStream);
 				
-				try
-				{
-					bw.Flush ();
-					
-					bw.Close ();
-				}
-				catch
-				{
-				}
+				bw.Flush ();
+				bw.Close ();
 				
 				try
 				{

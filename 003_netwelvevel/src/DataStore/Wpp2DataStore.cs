@@ -236,10 +236,7 @@ public class Wpp2DataStore : DataStore {
                   sr.Close();
               }
               catch(Exception){}
-              try {
-                  bw.Close();
-              }
-              catch(Exception){}
+              bw.Close();
               try {
                   sw.Close();
               }
@@ -499,11 +496,8 @@ public class Wpp2DataStore : DataStore {
         sw = new StreamWriter(datFile + ".tmp", false);
         bw = new BinaryWriter(sw.BaseStream);
         SaveDataStore(bw.BaseStream);
-				try {
-					bw.Flush();
-					bw.Close();
-				}
-				catch(Exception) {}
+				bw.Flush();
+				bw.Close();
 				try {
 					sw.Flush();
 					sw.Close();

@@ -405,13 +405,7 @@ namespace net.welvevel.DataStore
 				{
 				}
 				
-				try
-				{
-					bw.Close ();
-				}
-				catch
-				{
-				}
+				bw.Close ();
 				
 				try
 				{
@@ -756,15 +750,8 @@ namespace net.welvevel.DataStore
 				
 				SaveDataStore (bw.BaseStream);
 				
-				try
-				{
-					bw.Flush ();
-					
-					bw.Close ();
-				}
-				catch
-				{
-				}
+				bw.Flush ();
+				bw.Close ();
 				
 				try
 				{
