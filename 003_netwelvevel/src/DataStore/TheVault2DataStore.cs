@@ -247,6 +247,8 @@ namespace net.welvevel.DataStore
 				
 				default:
 					len=br.ReadInt32();
+					pos=pos + 4;
+					s.Seek(4*len,SeekOrigin.Current);
 					pos=pos + (4*len);
 				break;
 			}

@@ -319,6 +319,10 @@ namespace net.welvevel.DataStore
 			
 					len = br.ReadInt32 ();
 					
+					pos += 4;
+					
+					s.Seek (4 * len, SeekOrigin.Current);
+					
 					pos += (4 * len);
 					
 					break;

@@ -155,6 +155,8 @@ public class Wpp2DataStore : DataStore {
 				}
 			  default: {
 				  len = br.ReadInt32();
+					pos += 4;
+					s.Seek(4 * len, SeekOrigin.Current);
 					pos += 4 * len;
 					break;
 				}
