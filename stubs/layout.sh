@@ -14,15 +14,15 @@
 set -e
 S=$(cd "$(dirname "$0")/.." && pwd)
 D=$(mkdir -p "$1" && cd "$1" && pwd)
-B=$S/002_MainLibrary/bin/Debug/net48
+B=$S/MainLibrary/bin/Debug/net48
 mkdir -p c:/temp "$D/root/bin" "$D/root/resources/dpp" "$D/users"
-cp "$S/002_MainLibrary/resources/dpp/h.dat" "$D/root/resources/dpp/"
+cp "$S/MainLibrary/resources/dpp/h.dat" "$D/root/resources/dpp/"
 cp "$S/stubs/bin/thevault3cmdline.exe" "$D/root/bin/"
 for f in CompressionUtils.dll CompressionUtils.pdb TheVaultLib.dll TheVaultLib.pdb Affirma.ThreeSharp.dll \
     Affirma.ThreeSharp.pdb thevault3cmdline.pdb; do
     : > "$D/root/bin/$f"
 done
-cp "$B"/{MainLibrary,ExcryptionUtils}.{dll,pdb} "$S"/003_netwelvevel/bin/Debug/net48/WelvevelDataStore.{dll,pdb} "$D/root/bin/"
+cp "$B"/{MainLibrary,ExcryptionUtils}.{dll,pdb} "$S"/net.welvevel/bin/Debug/net48/WelvevelDataStore.{dll,pdb} "$D/root/bin/"
 cp "$B/ICSharpCode.SharpZipLib.dll" "$D/root/bin/SharpZipLib.dll"
 # the .pdb that the SharpZipLib package (the version ZipBotDll.csproj takes) ships beside its dll
 cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}/sharpziplib/1.4.2/lib/netstandard2.0/ICSharpCode.SharpZipLib.pdb" \

@@ -49,7 +49,7 @@ public class GlobalPageTests : IDisposable
     int StartSite()
     {
         Directory.CreateDirectory(Path.Combine(Web, "bin"));
-        foreach (var f in Directory.GetFiles(Path.Combine(TestDirs.Root, "002_MainLibrary/bin/Debug/net48"), "*.dll"))
+        foreach (var f in Directory.GetFiles(Path.Combine(TestDirs.Root, "MainLibrary/bin/Debug/net48"), "*.dll"))
             File.Copy(f, Path.Combine(Web, "bin", Path.GetFileName(f)), true);
         Directory.CreateDirectory(Path.Combine(run, "c:/temp"));
         int web = TestDirs.FreePort(), fcgi = TestDirs.FreePort();

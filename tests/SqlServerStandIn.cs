@@ -18,7 +18,7 @@ public sealed class SqlServerStandIn : IDisposable
     public SqlServerStandIn()
     {
         Port = TestDirs.FreePort();
-        proc = Python(TestDirs.Root + "/stubs/SqlServer/sqlserver.py", "--port", Port, "--db", Db, "--schema", TestDirs.Root + "/002_MainLibrary/sql/schema.sql");
+        proc = Python(TestDirs.Root + "/stubs/SqlServer/sqlserver.py", "--port", Port, "--db", Db, "--schema", TestDirs.Root + "/MainLibrary/sql/schema.sql");
         if (proc.StandardOutput.ReadLine() == null)
             throw new Exception("sqlserver.py did not start");
     }

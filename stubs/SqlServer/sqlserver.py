@@ -4,7 +4,7 @@
 # SQL batch to SQLite, which does the real work. Every result column comes back as nullable NVARCHAR.
 # Start (stdlib only, Debian's python):
 #   /usr/bin/python3 stubs/SqlServer/sqlserver.py --port 14330 --db /tmp/vault.db \
-#       --schema 002_MainLibrary/sql/schema.sql
+#       --schema MainLibrary/sql/schema.sql
 # Connection string: Data Source=127.0.0.1,14330;User ID=sa;Password=x;Initial Catalog=vault;
 # (any user/password is accepted; no encryption).
 import argparse, os, re, socket, sqlite3, struct, sys, threading
