@@ -462,127 +462,117 @@ public class WebPassPro2DataFactory {
 															 String FourDigitNumber,
 															 String FirstKnownPhoneNumber,
 															 String FavoriteTeacherName){
-			String favoriteColor = FavoriteColor;
-			String firstLoveName = FirstLoveName;
-			String favoriteRelative = FavoriteRelative;
-			String firstBestFriendName = FirstBestFriendName;
-			String favoriteIcreamFlavor = FavoriteIcreamFlavor;
-			String firstKnownPetsName = FirstKnownPetsName;
-			String fourDigitNumber = FourDigitNumber;
-			String firstKnownPhoneNumber = FirstKnownPhoneNumber;
-			String favoriteTeacherName = FavoriteTeacherName;
 			Profile p = new Profile();
-			String str = favoriteColor +
-							 firstLoveName +
-							 favoriteRelative +
-							 firstBestFriendName +
-							 favoriteIcreamFlavor +
-							 firstKnownPetsName +
-							 fourDigitNumber +
-							 firstKnownPhoneNumber +
-							 favoriteTeacherName;
-			String GenPass = str;
-			str = GenPass + firstBestFriendName + favoriteRelative + favoriteIcreamFlavor +
-			firstKnownPetsName + fourDigitNumber + firstKnownPhoneNumber + favoriteTeacherName +
-			firstLoveName + favoriteColor;
+			String str = FavoriteColor +
+							 FirstLoveName +
+							 FavoriteRelative +
+							 FirstBestFriendName +
+							 FavoriteIcreamFlavor +
+							 FirstKnownPetsName +
+							 FourDigitNumber +
+							 FirstKnownPhoneNumber +
+							 FavoriteTeacherName;
+			str = str + FirstBestFriendName + FavoriteRelative + FavoriteIcreamFlavor +
+			FirstKnownPetsName + FourDigitNumber + FirstKnownPhoneNumber + FavoriteTeacherName +
+			FirstLoveName + FavoriteColor;
 			str = str.ToLower();
 			char[] cArray = str.ToCharArray();
-			int num = 0;
-			int num2 = 0;
-			while (num2 < cArray.Length) {
-				num += (0x1d6b + (num2 * 0x141)) * cArray[num2];
-				num2++;
+			int checkSum = 0;
+			int i = 0;
+			while (i < cArray.Length) {
+				checkSum += (0x1d6b + (i * 0x141)) * cArray[i];
+				i++;
 			}
-			p.SetCheckSum(num);
+			p.SetCheckSum(checkSum);
 			char[] data = new char[str.Length];
 			data = translateOne(str, 0, str.Length / 2, data);
 			data = translateTwo(str, str.Length / 2, str.Length, data);
-			int num4 = 0;
-			int index = data.Length - 1;
-			char[] chArray2 = new char[128];
-				num2 = 0;
-				while (num2 < 0x80) {
-					if (num2 == 1) {
-						chArray2[num2] = data[num4];
-						num4++;
-						if (num4 >= data.Length) {
-							num4 = 0;
+			int front = 0;
+			int back = data.Length - 1;
+			char[] profileData = new char[128];
+				i = 0;
+				while (i < profileData.Length) {
+					if (i == 1) {
+						profileData[i] = data[front];
+						front++;
+						if (front >= data.Length) {
+							front = 0;
 						}	
 					}
-					else if (num2 == 2)
+					else if (i == 2)
 					{
-						chArray2[num2] = data[num4];
-						num4++;
-						if (num4 >= data.Length) {
-							num4 = 0;
+						profileData[i] = data[front];
+						front++;
+						if (front >= data.Length) {
+							front = 0;
 						}	
 					}
-					else if ((num2 % 3) == 0) {
-						chArray2[num2] = data[index];
-						index--;
-						if (index == 0) {
-							index = data.Length - 1;
+					else if ((i % 3) == 0) {
+						profileData[i] = data[back];
+						back--;
+						if (back == 0) {
+							back = data.Length - 1;
 						}
 					}
-					else if ((num2 % 4) == 0) {
-						chArray2[num2] = data[index];
-						index--;
-						if (index == 0) {
-							index = data.Length - 1;
+					else if ((i % 4) == 0) {
+						profileData[i] = data[back];
+						back--;
+						if (back == 0) {
+							back = data.Length - 1;
 						}
 					}
-					else if ((num2 % 5) == 0) {
-						chArray2[num2] = data[num4];
-						num4++;
-						if (num4 >= data.Length) {
-							num4 = 0;
+					else if ((i % 5) == 0) {
+						profileData[i] = data[front];
+						front++;
+						if (front >= data.Length) {
+							front = 0;
 						}
 					}
-					else if ((num2 % 6) == 0) {
-						chArray2[num2] = data[num4];
-						num4++;
-						if (num4 >= data.Length) {
-							num4 = 0;
+					else if ((i % 6) == 0) {
+						profileData[i] = data[front];
+						front++;
+						if (front >= data.Length) {
+							front = 0;
 						}
 					}
-					else if ((num2 % 7) == 0) {
-						chArray2[num2] = data[index];
-						index--;
-						if (index == 0) {
-							index = data.Length - 1;
+					else if ((i % 7) == 0) {
+						profileData[i] = data[back];
+						back--;
+						if (back == 0) {
+							back = data.Length - 1;
 						}
 					}
-					else if ((num2 % 8) == 0) {
-						chArray2[num2] = data[index];
-						index--;
-						if (index == 0) {
-							index = data.Length - 1;
+					else if ((i % 8) == 0) {
+						profileData[i] = data[back];
+						back--;
+						if (back == 0) {
+							back = data.Length - 1;
 						}
 					}
-					else if ((num2 % 9) == 0) {
-						chArray2[num2] = data[num4];
-						num4++;
-						if (num4 >= data.Length) {
-							num4 = 0;
+					else if ((i % 9) == 0) {
+						profileData[i] = data[front];
+						front++;
+						if (front >= data.Length) {
+							front = 0;
 						}
 					}
-					else if ((num2 % 10) == 0) {
-						chArray2[num2] = data[num4];
-						num4++;
-						if (num4 >= data.Length) {
-							num4 = 0;
+					else if ((i % 10) == 0) {
+						profileData[i] = data[front];
+						front++;
+						if (front >= data.Length) {
+							front = 0;
 						}
 					}
 					else {
-						chArray2[num2] = data[index];
-						index--;
-						if (index == 0) {
-							index = data.Length - 1;
+						profileData[i] = data[back];
+						back--;
+						if (back == 0) {
+							back = data.Length - 1;
 						}
 					}
-					num2++;
+					i++;
 				}
-				p.SetData(chArray2);
+				p.SetData(profileData);
 				return p;
 			}
 }
