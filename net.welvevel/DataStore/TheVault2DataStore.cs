@@ -92,37 +92,37 @@ namespace net.welvevel.DataStore
 
 			switch(obj)
 			{
-				case 0: //data
+				case (int)DatStore.Data: //data
 					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					cb=new char[len];
 					for(i=0;i < len;i++)
 					{
 						// Each char is stored as its own 4-byte int and decoded through bb.
-						cb[i]=BitConvert.ToChar(this.bb.Decode(((BitConvert.GetBytes(br.ReadInt32())))),0);
+						cb[i]=BitConvert.ToChar(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0);
 						pos=pos + 4;
 					}
 					profile.SetData(cb);
 				break;
 
-				case 1: //uses
+				case (int)DatStore.TotalUses: //uses
 					// Fixed-width records have their count read but ignored. Exactly one encoded
 					// int follows, and SaveDataStore always writes 1 as the count.
 					len=br.ReadInt32();
 					pos=pos + 4;
-					profile.SetTotalUses(BitConvert.ToInt32(this.bb.Decode(((BitConvert.GetBytes(br.ReadInt32())))),0));
+					profile.SetTotalUses(BitConvert.ToInt32(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0));
 					pos=pos + 4;
 				break;
 
-				case 2: // check sum
+				case (int)DatStore.CheckSum: // check sum
 					len=br.ReadInt32();
 					pos=pos + 4;
-					profile.SetCheckSum(BitConvert.ToInt32(this.bb.Decode(((BitConvert.GetBytes(br.ReadInt32())))),0));
+					profile.SetCheckSum(BitConvert.ToInt32(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0));
 					pos=pos + 4;
 				break;
 				
-				case 3: //HD serial
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+				case (int)DatStore.HdSerial: //HD serial
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -133,8 +133,8 @@ namespace net.welvevel.DataStore
 					profile.SetHdId(str);
 				break;
 				
-				case 4: //cpu id
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+				case (int)DatStore.CpuId: //cpu id
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -145,8 +145,8 @@ namespace net.welvevel.DataStore
 					profile.SetCpuId(str);
 				break;
 				
-				case 5: //mac address
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+				case (int)DatStore.MacAddress: //mac address
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -157,29 +157,29 @@ namespace net.welvevel.DataStore
 					profile.SetMacId(str);
 				break;
 				
-				case 6: //sanity check
+				case (int)DatStore.SanityCheck: //sanity check
 					br.ReadInt32();
 					pos=pos + 4;
 					profile.SetSanityCheck(BitConvert.ToInt32(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0));
 					pos=pos + 4;
 				break;
 				
-				case 7: //dat version
+				case (int)DatStore.DatVersion: //dat version
 					br.ReadInt32();
 					pos=pos + 4;
 					profile.SetDatVersion(BitConvert.ToInt32(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0));
 					pos=pos + 4;
 				break;
 				
-				case 8: //dat file length
+				case (int)DatStore.FileCheck: //dat file length
 					br.ReadInt32();
 					pos=pos + 4;
 					profile.SetFileCheck(BitConvert.ToInt32(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0));
 					pos=pos + 4;
 				break;
 
-				case 17://username
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+				case (int)DatStore.Username://username
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -191,7 +191,7 @@ namespace net.welvevel.DataStore
 				break;
 
 				case 18://serial number
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -203,14 +203,14 @@ namespace net.welvevel.DataStore
 				break;
 				
 				case 19://date vault updated
-					len=Convert.ToInt32(br.ReadInt32());
+					len=br.ReadInt32();
 					pos=pos + 4;
 					profile.SetDateWritten(BitConvert.ToInt32(this.bb.Decode(BitConvert.GetBytes(br.ReadInt32())),0));
 					pos=pos + 4;
 				break;
 				
 				case 20://pin nbr
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -224,7 +224,7 @@ namespace net.welvevel.DataStore
 				case 21://file checks
 					// The file check values are consumed only to keep the stream aligned. Their
 					// values are discarded.
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					for(i=0;i < len;i++)
 					{
@@ -233,8 +233,8 @@ namespace net.welvevel.DataStore
 					}
 				break;
 				
-				case 22://domain name
-					len=CheckedLength(Convert.ToInt32(br.ReadInt32()),s);
+				case (int)DatStore.Domain://domain name
+					len=CheckedLength(br.ReadInt32(),s);
 					pos=pos + 4;
 					str="";
 					for(i=0;i < len;i++)
@@ -444,8 +444,6 @@ namespace net.welvevel.DataStore
 			mi=new MachineInfo();
 			char[] cb=null;
 			
-			mi=new MachineInfo();
-			
 			// The checks run in order. The first mismatch sets message and returns false, so only
 			// one reason is ever reported.
 			if(!profile.GetMacId().Equals(mi.GetMacAddress()))
@@ -581,7 +579,7 @@ namespace net.welvevel.DataStore
 			try
 			{	
 				ms=new MemoryStream(b);
-				LoadDataStore(ms,(long)b.Length);
+				LoadDataStore(ms,b.Length);
 
 				try
 				{
@@ -669,7 +667,7 @@ namespace net.welvevel.DataStore
 			char[] cb=null;
 			BinaryWriter bw=new BinaryWriter(s);
 
-			bw.Write((int)0);
+			bw.Write((int)DatStore.Data);
 			
 			bw.Write(profile.GetData().Length);
 			for(i=0;i < profile.GetData().Length;i++)
@@ -678,17 +676,17 @@ namespace net.welvevel.DataStore
 			}
 		
 
-			bw.Write((int)1);
-			bw.Write((int)1);
+			bw.Write((int)DatStore.TotalUses);
+			bw.Write(1);
 			bw.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(profile.GetTotalUses())),0));
 
 
-			bw.Write((int)2);
-			bw.Write((int)1);
+			bw.Write((int)DatStore.CheckSum);
+			bw.Write(1);
 			bw.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(profile.GetCheckSum())),0));
 
 
-			bw.Write((int)3);
+			bw.Write((int)DatStore.HdSerial);
 			// Uses "c" here and "C" in PerformDataStoreChecks. Both must name the same volume, or
 			// the saved serial will not match on load.
 			cb=mi.GetVolumeSerial("c").ToCharArray();
@@ -699,7 +697,7 @@ namespace net.welvevel.DataStore
 			}
 
 
-			bw.Write((int)4);
+			bw.Write((int)DatStore.CpuId);
 			cb=mi.GetCpuId().ToCharArray();
 			bw.Write(cb.Length);
 			for(i=0;i < cb.Length;i++)
@@ -708,7 +706,7 @@ namespace net.welvevel.DataStore
 			}
 
 
-			bw.Write((int)5);
+			bw.Write((int)DatStore.MacAddress);
 			cb=mi.GetMacAddress().ToCharArray();
 			bw.Write(cb.Length);
 			for(i=0;i < cb.Length;i++)
@@ -717,17 +715,17 @@ namespace net.welvevel.DataStore
 			}
 
 
-			bw.Write((int)6);
-			bw.Write((int)1);
+			bw.Write((int)DatStore.SanityCheck);
+			bw.Write(1);
 			bw.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(TheVault2DataStore.sanityCheck)),0));
 
 
-			bw.Write((int)7);
-			bw.Write((int)1);
+			bw.Write((int)DatStore.DatVersion);
+			bw.Write(1);
 			bw.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(TheVault2DataStore.datVersion)),0));
 
 			
-			bw.Write((int)22);
+			bw.Write((int)DatStore.Domain);
 			// String.Length counts chars, so it matches the number of ints written below.
 			bw.Write(Environment.UserDomainName.Length);
 			cb=Environment.UserDomainName.ToCharArray();
@@ -737,7 +735,7 @@ namespace net.welvevel.DataStore
 			}
 			
 
-			bw.Write((int)17);
+			bw.Write((int)DatStore.Username);
 			bw.Write(Environment.UserName.Length);
 			cb=Environment.UserName.ToCharArray();
 			for(i=0;i < cb.Length;i++)
@@ -747,7 +745,7 @@ namespace net.welvevel.DataStore
 
 
 			cb=profile.GetPinNbr().ToCharArray();
-			bw.Write((int)20);
+			bw.Write(20);
 			bw.Write(cb.Length);
 			for(i=0;i < cb.Length;i++)
 			{
@@ -761,8 +759,8 @@ namespace net.welvevel.DataStore
 			}
 
 			//write the time the datastore was last modified to check if we need to rewrite the file
-			bw.Write((int)19);
-			bw.Write((int)1);
+			bw.Write(19);
+			bw.Write(1);
 			int ltime=GetDateWritten();
 
 

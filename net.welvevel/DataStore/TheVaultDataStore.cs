@@ -89,7 +89,7 @@ namespace net.welvevel.DataStore
 			
 			switch (obj)
 			{
-				case 0: //profile.GetData()
+				case (int)DatStore.Data: //profile.GetData()
 			
 					len = br.ReadInt32 ();
 					
@@ -113,7 +113,7 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 1: //profile.GetTotalUses()
+				case (int)DatStore.TotalUses: //profile.GetTotalUses()
 			
 					len = br.ReadInt32 ();
 					
@@ -125,7 +125,7 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 2: //profile.GetCheckSum()
+				case (int)DatStore.CheckSum: //profile.GetCheckSum()
 			
 					len = br.ReadInt32 ();
 					
@@ -137,9 +137,9 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 3: //profile.GetHdId()
+				case (int)DatStore.HdSerial: //profile.GetHdId()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -156,9 +156,9 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 4: //profile.GetCpuId()
+				case (int)DatStore.CpuId: //profile.GetCpuId()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -175,9 +175,9 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 5: //profile.GetMacId()
+				case (int)DatStore.MacAddress: //profile.GetMacId()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -194,7 +194,7 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 6: //profile.GetSanityCheck()
+				case (int)DatStore.SanityCheck: //profile.GetSanityCheck()
 			
 					br.ReadInt32 ();
 					
@@ -206,7 +206,7 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 7: //profile.GetDatVersion()
+				case (int)DatStore.DatVersion: //profile.GetDatVersion()
 			
 					br.ReadInt32 ();
 					
@@ -218,7 +218,7 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 8: //profile.GetFileCheck()
+				case (int)DatStore.FileCheck: //profile.GetFileCheck()
 			
 					br.ReadInt32 ();
 					
@@ -230,9 +230,9 @@ namespace net.welvevel.DataStore
 					
 					break;
 					
-				case 17: //profile.GetUsername()
+				case (int)DatStore.Username: //profile.GetUsername()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -251,7 +251,7 @@ namespace net.welvevel.DataStore
 					
 				case 18: //profile.GetUsbSerialNumber()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -270,7 +270,7 @@ namespace net.welvevel.DataStore
 					
 				case 19: //profile.GetDateWritten()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -282,7 +282,7 @@ namespace net.welvevel.DataStore
 					
 				case 20: //profile.GetPinNbr()
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -302,7 +302,7 @@ namespace net.welvevel.DataStore
 					
 				case 21: //bytes - old
 			
-					len = Convert.ToInt32(br.ReadInt32 ());
+					len = br.ReadInt32 ();
 					
 					pos += 4;
 					
@@ -564,8 +564,6 @@ namespace net.welvevel.DataStore
 			char[] c;
 
 			
-			m = new MachineInfo ();
-			
 			if (profile.GetMacId ().Equals (m.GetMacAddress ()) == false)
 			{
 				message = "MAC Address does not match.";
@@ -809,7 +807,7 @@ namespace net.welvevel.DataStore
 			
 			BinaryWriter w = new BinaryWriter (s);
 
-            w.Write(0);
+            w.Write((int)DatStore.Data);
             w.Write(profile.GetData().Length);
 
             int len = profile.GetData().Length;
@@ -820,16 +818,16 @@ namespace net.welvevel.DataStore
             }
 
 
-            w.Write(1);
+            w.Write((int)DatStore.TotalUses);
             w.Write(1);
             w.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(profile.GetTotalUses())), 0));
 
-            w.Write(2);
+            w.Write((int)DatStore.CheckSum);
             w.Write(1);
             w.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(profile.GetCheckSum())), 0));
 
 
-            w.Write(3);
+            w.Write((int)DatStore.HdSerial);
             c = m.GetVolumeSerial("c").ToCharArray();
             w.Write(c.Length);
 
@@ -840,7 +838,7 @@ namespace net.welvevel.DataStore
 
 
             c = m.GetCpuId().ToCharArray();
-            w.Write(4);
+            w.Write((int)DatStore.CpuId);
             w.Write(c.Length);
             for (i = 0; i < c.Length; i++)
             {
@@ -849,23 +847,23 @@ namespace net.welvevel.DataStore
 
 
             c = m.GetMacAddress().ToCharArray();
-            w.Write(5);
+            w.Write((int)DatStore.MacAddress);
             w.Write(c.Length);
             for (i = 0; i < c.Length; i++)
             {
                 w.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(c[i])), 0));
             }
 
-            w.Write(6);
+            w.Write((int)DatStore.SanityCheck);
             w.Write(1);
             w.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(sanityCheck)), 0));
 
 
-            w.Write(7);
+            w.Write((int)DatStore.DatVersion);
             w.Write(1);
             w.Write(BitConvert.ToInt32(bb.Encode(BitConvert.GetBytes(datVersion)), 0));
 
-            w.Write(17);
+            w.Write((int)DatStore.Username);
             w.Write(Environment.UserName.Length);
             c = Environment.UserName.ToCharArray();
             for (i = 0; i < c.Length; i++)

@@ -78,7 +78,7 @@ public class Wpp2DataStore : DataStore {
 					break;
 				}
 			  case (int)DatStore.HdSerial:{
-				  len = Convert.ToInt32(br.ReadInt32());
+				  len = br.ReadInt32();
 					pos += 4;
 					String passString = "";
 					for (i = 0; i < len; i++) {
@@ -89,7 +89,7 @@ public class Wpp2DataStore : DataStore {
 					break;
 				}
 			  case (int)DatStore.CpuId:{
-				  len = Convert.ToInt32(br.ReadInt32());
+				  len = br.ReadInt32();
 					pos += 4;
 					String passString = "";
 					for (i = 0; i < len; i++) {
@@ -100,7 +100,7 @@ public class Wpp2DataStore : DataStore {
 					break;
 				}
 			  case (int)DatStore.MacAddress:{
-				  len = Convert.ToInt32(br.ReadInt32());
+				  len = br.ReadInt32();
 					pos += 4;
 					String passString = "";
 					for (i = 0; i < len; i++) {
@@ -132,7 +132,7 @@ public class Wpp2DataStore : DataStore {
           break;
         }
 			  case (int)DatStore.Username: {
-				  len = Convert.ToInt32(br.ReadInt32());
+				  len = br.ReadInt32();
 					pos += 4;
 					String passString = "";
 					for (i = 0; i < len; i++) {
@@ -143,7 +143,7 @@ public class Wpp2DataStore : DataStore {
 					break;
 				}
 			  case (int)DatStore.Domain: {
-				  len = Convert.ToInt32(br.ReadInt32());
+				  len = br.ReadInt32();
 					pos += 4;
 					String passString = "";
 					for (i = 0; i < len; i++) {
