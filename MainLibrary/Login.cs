@@ -36,26 +36,23 @@ namespace MainLibrary
 			{
 				return 0;
 			}
-			EncryptionUtils eu = null;
-
-			eu = new EncryptionUtils();
+			EncryptionUtils eu = new EncryptionUtils();
 			
-			string tst = "";
-			tst = sr.ReadLine();
+			string line = sr.ReadLine();
 
-			if (tst.IndexOf("version") != -1)
+			if (line.IndexOf("version") != -1)
 			{
-				if (tst.IndexOf("version=2.0") != -1)
+				if (line.IndexOf("version=2.0") != -1)
 				{
 					hash["version"] = "2.0";
-					tst = sr.ReadLine();
-					tst = eu.DecodeUrlEncodedStringB(tst);
-					hash["connstr"] = tst;
-					tst = sr.ReadLine();
-					hash["userrootdir"] = tst;
-					tst = sr.ReadLine();
-					tst = eu.DecodeUrlEncodedStringB(tst);
-					hash["saconnstr"] = tst;
+					line = sr.ReadLine();
+					line = eu.DecodeUrlEncodedStringB(line);
+					hash["connstr"] = line;
+					line = sr.ReadLine();
+					hash["userrootdir"] = line;
+					line = sr.ReadLine();
+					line = eu.DecodeUrlEncodedStringB(line);
+					hash["saconnstr"] = line;
 					hash["defaultpassword"] = sr.ReadLine();
 					hash["dbtimeout"] = sr.ReadLine();
 					hash["vftServer"] = sr.ReadLine();
@@ -65,7 +62,7 @@ namespace MainLibrary
 					hash["erroremail"] = sr.ReadLine();
 					hash["impusername"] = sr.ReadLine();
 					hash["imppassword"] = sr.ReadLine();
-					hash["imppassword"] = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
+					hash["imppassword"] = eu.ByteArrayToStr(eu.b.decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
 					hash["impdomain"] = sr.ReadLine();
 					hash["forcehttps"] = sr.ReadLine();
 
@@ -90,76 +87,76 @@ namespace MainLibrary
 			{
 				hash["version"] = "1.0";
 
-				tst = eu.DecodeUrlEncodedStringB(tst);
-				hash["connstr"] = tst;
+				line = eu.DecodeUrlEncodedStringB(line);
+				hash["connstr"] = line;
 
-				tst = sr.ReadLine();
-				hash["userrootdir"] = tst;
+				line = sr.ReadLine();
+				hash["userrootdir"] = line;
 
-				tst = sr.ReadLine();
-				tst = eu.DecodeUrlEncodedStringB(tst);
-				hash["saconnstr"] = tst;
+				line = sr.ReadLine();
+				line = eu.DecodeUrlEncodedStringB(line);
+				hash["saconnstr"] = line;
 
-				tst = sr.ReadLine();
-				hash["defaultpassword"] = tst;
+				line = sr.ReadLine();
+				hash["defaultpassword"] = line;
 
-				tst = sr.ReadLine();
-				hash["dbtimeout"] = tst;
+				line = sr.ReadLine();
+				hash["dbtimeout"] = line;
 
-				tst = sr.ReadLine();
-				hash["vftServer"] = tst;
+				line = sr.ReadLine();
+				hash["vftServer"] = line;
 
-				tst = sr.ReadLine();
-				hash["ipaddress"] = tst;
+				line = sr.ReadLine();
+				hash["ipaddress"] = line;
 
-				tst = sr.ReadLine();
-				hash["WebServiceScript"] = tst;
+				line = sr.ReadLine();
+				hash["WebServiceScript"] = line;
 
-				tst = sr.ReadLine();
-				hash["rootdir"] = tst;
+				line = sr.ReadLine();
+				hash["rootdir"] = line;
 
-				tst = sr.ReadLine();
-				hash["erroremail"] = tst;
+				line = sr.ReadLine();
+				hash["erroremail"] = line;
 
-				tst = sr.ReadLine();
-				hash["impusername"] = tst;
+				line = sr.ReadLine();
+				hash["impusername"] = line;
 
-				tst = sr.ReadLine();
-				hash["imppassword"] = tst;
-				hash["imppassword"] = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
+				line = sr.ReadLine();
+				hash["imppassword"] = line;
+				hash["imppassword"] = eu.ByteArrayToStr(eu.b.decode(eu.StrToByteArray(HttpUtility.UrlDecode((hash["imppassword"]).ToString())))).Trim();
 
-				tst = sr.ReadLine();
-				hash["impdomain"] = tst;
+				line = sr.ReadLine();
+				hash["impdomain"] = line;
 
-				tst = sr.ReadLine();
-				hash["forcehttps"] = tst;
+				line = sr.ReadLine();
+				hash["forcehttps"] = line;
 
-				tst = sr.ReadLine();
-				hash["accesskeyid"] = tst;
+				line = sr.ReadLine();
+				hash["accesskeyid"] = line;
 
-				tst = sr.ReadLine();
-				hash["accessprivatekeyid"] = tst;
+				line = sr.ReadLine();
+				hash["accessprivatekeyid"] = line;
 
-				tst = sr.ReadLine();
-				hash["bucket"] = tst;
+				line = sr.ReadLine();
+				hash["bucket"] = line;
 
-				tst = sr.ReadLine();
-				hash["storagemode"] = tst;
+				line = sr.ReadLine();
+				hash["storagemode"] = line;
 
-				tst = sr.ReadLine();
-				hash["pipipelineurl"] = tst;
+				line = sr.ReadLine();
+				hash["pipipelineurl"] = line;
 
-				tst = sr.ReadLine();
-				hash["returnurl"] = tst;
+				line = sr.ReadLine();
+				hash["returnurl"] = line;
 
-				tst = sr.ReadLine();
-				hash["relkeystorelocation"] = tst;
+				line = sr.ReadLine();
+				hash["relkeystorelocation"] = line;
 
-				tst = sr.ReadLine();
-				hash["keystorepass"] = tst;
+				line = sr.ReadLine();
+				hash["keystorepass"] = line;
 				
-				tst = sr.ReadLine();
-				hash["websrvendpoint"] = tst;
+				line = sr.ReadLine();
+				hash["websrvendpoint"] = line;
 
 				hash["globallogging"] = "off";
 				hash["globaldebugging"] = "off";
@@ -195,7 +192,7 @@ namespace MainLibrary
 			GetMssqlData md = new GetMssqlData();
 			md.connStr = hash["connstr"].ToString();
 			hash["getmssqldata"] = md;
-			hash["tablewidth"] = "950";
+			hash["tablewidth"] = tableWidth.ToString();
 			return 1;
 		}
 
@@ -226,7 +223,7 @@ namespace MainLibrary
 			sw.WriteLine("killing all processes for user: " + hash["kill_username"].ToString());
 			
 			GetMssqlData md;
-			if ((GetMssqlData)hash["getmssqldata"] != null)
+			if (hash["getmssqldata"] != null)
 			{
 				md = (GetMssqlData)hash["getmssqldata"];
 			}
@@ -263,7 +260,7 @@ namespace MainLibrary
 				{
 					try
 					{
-						tmp = (Process)tmpproc[x];
+						tmp = tmpproc[x];
 						sw.WriteLine("sending quit signal to tmpproc[" + x + "] PID " + tmp.Id + " INFO " + tmp.ToString());
 						SpawnProcess.KillProcessById(tmp.Id);
 						sw.WriteLine("about to wait for process to exit");
@@ -313,12 +310,11 @@ namespace MainLibrary
 				  sw.AutoFlush = true;
 				  sw.WriteLine("LOGIN LOG START");
 				  sw.WriteLine("tmp folder is " + Path.GetTempPath());
-				  EncryptionUtils eu = null;
-				  eu = new EncryptionUtils();
+				  EncryptionUtils eu = new EncryptionUtils();
 
 				  GetMssqlData md;
 
-				  if ((GetMssqlData)hash["getmssqldata"] != null)
+				  if (hash["getmssqldata"] != null)
 				  {
 					  md = (GetMssqlData)hash["getmssqldata"];
 				  }
@@ -387,7 +383,7 @@ namespace MainLibrary
 						  {
 							  try
 							  {
-								  tmp = (Process)tmpproc[x];
+								  tmp = tmpproc[x];
 								  sw.WriteLine("sending quit signal to tmpproc[" + x + "] PID " + tmp.Id + " INFO " + tmp.ToString());
 								  SpawnProcess.KillProcessById(tmp.Id);
 								  sw.WriteLine("about to wait for process to exit");
@@ -506,7 +502,7 @@ namespace MainLibrary
 				  sw.WriteLine("DEBUG 2");
 
 				  q = "";
-				  DataSet ddd = null;
+				  DataSet data = null;
 				  bool start = true;
 
 				  hash["uservaultdir"] = (string)hash["userrootdir"] + ((string)hash["username"]) + "\\thevault3\\";
@@ -518,12 +514,12 @@ namespace MainLibrary
 
 				  q = "SELECT ACCOUNT_TYPES.storage_limit FROM USERS INNER JOIN ACCOUNT_TYPES ON USERS.account_type = ACCOUNT_TYPES.type WHERE USERS.zz_row_id = '" + SqlQuote(hash["zz_row_id"]) + "'";
 
-				  ddd = md.getMssqlData(q);
+				  data = md.getMssqlData(q);
 				  try
 				  {
-					  if (ddd.Tables[0].Rows.Count > 0)
+					  if (data.Tables[0].Rows.Count > 0)
 					  {
-						  hash["account_capacity"] = System.Int64.Parse(ddd.Tables[0].Rows[0]["storage_limit"].ToString());
+						  hash["account_capacity"] = System.Int64.Parse(data.Tables[0].Rows[0]["storage_limit"].ToString());
 					  }
 				  }
 				  catch (Exception ex)
@@ -534,12 +530,12 @@ namespace MainLibrary
 
 				  q = "SELECT SUM(DEPOSITED_FILES.file_size) AS total_size FROM DEPOSITED_FILES WHERE DEPOSITED_FILES.user_id = '" + SqlQuote(hash["zz_row_id"]) + "' and active = '1'";
 
-				  ddd = md.getMssqlData(q);
+				  data = md.getMssqlData(q);
 				  try
 				  {
-					  if (ddd.Tables[0].Rows.Count > 0)
+					  if (data.Tables[0].Rows.Count > 0)
 					  {
-						  hash["storage_size"] = System.Int64.Parse(ddd.Tables[0].Rows[0]["total_size"].ToString());
+						  hash["storage_size"] = System.Int64.Parse(data.Tables[0].Rows[0]["total_size"].ToString());
 					  }
 				  }
 				  catch (Exception ex)
@@ -552,19 +548,19 @@ namespace MainLibrary
 				  q = "SELECT * FROM \"ACCOUNT_TYPES\" WHERE \"type\"='" + SqlQuote(hash["account_type"]) + "'";
 				  sw.WriteLine(q);
 
-				  ddd = md.getMssqlData(q);
-				  if (ddd.Tables.Count > 0)
+				  data = md.getMssqlData(q);
+				  if (data.Tables.Count > 0)
 				  {
-					  sw.WriteLine("data.Tables[0].Rows.Count " + ddd.Tables[0].Rows.Count);
-					  if (ddd.Tables[0].Rows.Count > 0)
+					  sw.WriteLine("data.Tables[0].Rows.Count " + data.Tables[0].Rows.Count);
+					  if (data.Tables[0].Rows.Count > 0)
 					  {
-						  int columnstop = ddd.Tables[0].Columns.Count;
+						  int columnstop = data.Tables[0].Columns.Count;
 						  for (int i = 0; i < columnstop; i++)
 						  {
-							  if (!ddd.Tables[0].Columns[i].ToString().ToLower().Equals("zz_row_id") && !ddd.Tables[0].Columns[i].ToString().ToLower().Equals("type"))
+							  if (!data.Tables[0].Columns[i].ToString().ToLower().Equals("zz_row_id") && !data.Tables[0].Columns[i].ToString().ToLower().Equals("type"))
 							  {
-								  hash[ddd.Tables[0].Columns[i].ToString().ToLower()] = ddd.Tables[0].Rows[0][i].ToString();
-								  sw.WriteLine("  adding to hash[" + ddd.Tables[0].Columns[i].ToString().ToLower() + "] = " + hash[ddd.Tables[0].Columns[i].ToString().ToLower()]);
+								  hash[data.Tables[0].Columns[i].ToString().ToLower()] = data.Tables[0].Rows[0][i].ToString();
+								  sw.WriteLine("  adding to hash[" + data.Tables[0].Columns[i].ToString().ToLower() + "] = " + hash[data.Tables[0].Columns[i].ToString().ToLower()]);
 							  }
 						  }
 					  }
@@ -577,10 +573,10 @@ namespace MainLibrary
 				  if (hash != null && hash["username"] != null && procs[hash["username"].ToString()] != null)
 				  {
 					  q = "SELECT \"vault_process_id\" FROM \"USERS\" WHERE \"username\"='" + SqlQuote(hash["username"]) + "' AND NOT \"vault_process_id\" IS NULL AND \"vault_process_id\" <> -1";
-					  ddd = md.getMssqlData(q);
+					  data = md.getMssqlData(q);
 					  try
 					  {
-						  if (ddd.Tables.Count > 0 && ddd.Tables[0].Rows.Count > 0)
+						  if (data.Tables.Count > 0 && data.Tables[0].Rows.Count > 0)
 						  {
 							  Process[] tmpproc = null;
 							  //check for running process
@@ -639,30 +635,30 @@ namespace MainLibrary
 					  SpawnProcess.SendProcessCmdById(spr.pid, "erroremailserver \"" + hash["mailserver"] + "\"\r\n", spr);
 					  SpawnProcess.SendProcessCmdById(spr.pid, "impersonate \"" + hash["impusername"] + "\" \"" + hash["impdomain"] + "\" \"" + hash["imppassword"] + "\"\r\n", spr);
 
-					  string tts;
+					  string setting;
 
-					  tts = ((string)(hash["storagemode"])).ToString();
-					  tts = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
-					  tts = ((string)(hash["accesskeyid"])).ToString();
-					  tts = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
-					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonkey \"" + tts + "\"\r\n", spr);
-					  tts = ((string)(hash["accessprivatekeyid"])).ToString();
-					  tts = eu.ByteArrayToStr(((global::EncryptionUtils.EncryptionRoutine)eu.b).decode(eu.StrToByteArray(HttpUtility.UrlDecode(tts)))).Trim();
-					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonprivatekey \"" + tts + "\"\r\n", spr);
-					  tts = ((string)(hash["bucket"])).ToString();
-					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonbucket \"" + tts + "\"\r\n", spr);
+					  setting = hash["storagemode"].ToString();
+					  setting = eu.ByteArrayToStr(eu.b.decode(eu.StrToByteArray(HttpUtility.UrlDecode(setting)))).Trim();
+					  setting = hash["accesskeyid"].ToString();
+					  setting = eu.ByteArrayToStr(eu.b.decode(eu.StrToByteArray(HttpUtility.UrlDecode(setting)))).Trim();
+					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonkey \"" + setting + "\"\r\n", spr);
+					  setting = hash["accessprivatekeyid"].ToString();
+					  setting = eu.ByteArrayToStr(eu.b.decode(eu.StrToByteArray(HttpUtility.UrlDecode(setting)))).Trim();
+					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonprivatekey \"" + setting + "\"\r\n", spr);
+					  setting = hash["bucket"].ToString();
+					  SpawnProcess.SendProcessCmdById(spr.pid, "amazonbucket \"" + setting + "\"\r\n", spr);
 
 					  SpawnProcess.SendProcessCmdById(spr.pid, "prepareBaseDirs \"" + hash["userrootdir"] + hash["username"] + "\"\r\n", spr);
 					  SpawnProcess.SendProcessCmdById(spr.pid, "loadProfile \"" + hash["userrootdir"] + hash["username"] + "\\cfg\\" + hash["username"] + ".dat\"\r\n", spr);
 
-					  tts = eu.DecodeUrlEncodedStringB(hash["storagemode"].ToString());
-					  tts = tts.ToLower().Trim();
-					  sw.WriteLine("PASSING STORAGE MODE " + tts + " TO VAULT3CMDLINE PROCESS " + spr.pid);
-					  if (tts == "local")
+					  setting = eu.DecodeUrlEncodedStringB(hash["storagemode"].ToString());
+					  setting = setting.ToLower().Trim();
+					  sw.WriteLine("PASSING STORAGE MODE " + setting + " TO VAULT3CMDLINE PROCESS " + spr.pid);
+					  if (setting == "local")
 					  {
 						  SpawnProcess.SendProcessCmdById(spr.pid, "amazons3 off\r\n", spr);
 					  }
-					  else if (tts == "amazon")
+					  else if (setting == "amazon")
 					  {
 						  SpawnProcess.SendProcessCmdById(spr.pid, "amazons3 on\r\n", spr);
 					  }
