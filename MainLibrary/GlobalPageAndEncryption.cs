@@ -181,8 +181,8 @@ namespace MainLibrary
 
       // placeholder key; replace with the deployment key
       private static byte[] key = new byte[] {
-            (byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,
-            (byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00,(byte)0x00
+            0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00,
+            0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00
       };
       public static byte[] getDefaultKey()
       {
@@ -331,10 +331,7 @@ namespace MainLibrary
           while (earr.Length >= 255)
               earr = x.encode(arr);
 
-          string ret = ByteArrayToStr(earr);
-          clnStr = ret;
-
-          return (clnStr);
+          return (ByteArrayToStr(earr));
       }
 
       public string EncodeUrlEncodedStringB(string s)
@@ -346,30 +343,28 @@ namespace MainLibrary
       {
           byte[] arr = null;
           byte[] earr = null;
-          string l = "";
-          bool m = true;
-          string k = null;
+          string encoded = "";
+          bool retry = true;
 
           arr = StrToByteArray(s);
-          while (m || l.Length > 255)
+          while (retry || encoded.Length > 255)
           {
               earr = x.encode(arr);
-              l = ByteArrayToStr(earr);
-              l = HttpUtility.UrlEncode(l);
-              k = l;
+              encoded = ByteArrayToStr(earr);
+              encoded = HttpUtility.UrlEncode(encoded);
 
               try
               {
-                  DecodeUrlEncodedStringX(k, x);
-                  m = false;
+                  DecodeUrlEncodedStringX(encoded, x);
+                  retry = false;
               }
               catch
               {
-                  m = true;
+                  retry = true;
               }
           }
 
-          return (k);
+          return (encoded);
       }
 
       public string DecodeUrlEncodedStringB(string s)
@@ -398,7 +393,7 @@ namespace MainLibrary
           char[] carr = str.ToCharArray();
 
           for (int i = 0; i < b.Length; i++)
-              b[i] += Convert.ToByte(carr[i]);
+              b[i] = Convert.ToByte(carr[i]);
 
           return (b);
       }
@@ -428,8 +423,7 @@ namespace MainLibrary
 
       public string Base64Encode(string data)
       {
-          byte[] encbuff = new byte[data.Length];
-          encbuff = System.Text.Encoding.UTF8.GetBytes(data);
+          byte[] encbuff = System.Text.Encoding.UTF8.GetBytes(data);
           
           string csResult = Convert.ToBase64String(encbuff);
 
