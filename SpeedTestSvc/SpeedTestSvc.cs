@@ -8,7 +8,7 @@ namespace SpeedTestSvc
 	public class SpeedTestSvc : System.ServiceProcess.ServiceBase
     {
 		private System.ComponentModel.IContainer components = null;
-        public SpeedTestDll.SpeedTest bgb = null;
+        public SpeedTestDll.SpeedTest speedTest = null;
 
         public SpeedTestSvc()
 		{
@@ -21,8 +21,8 @@ namespace SpeedTestSvc
 		/// </summary>
 		protected override void OnStart(string[] args)
 		{
-			bgb = new SpeedTestDll.SpeedTest(49986, "SpeedTest Server");
-			bgb.Start();
+			speedTest = new SpeedTestDll.SpeedTest(49986, "SpeedTest Server");
+			speedTest.Start();
 
 			System.Threading.ThreadStart ts = new System.Threading.ThreadStart(MonitorThread);
 			System.Threading.Thread t = new System.Threading.Thread(ts);
@@ -34,7 +34,7 @@ namespace SpeedTestSvc
 		/// </summary>
 		protected override void OnStop()
 		{
-			bgb.Stop();
+			speedTest.Stop();
 		}
 
 		/// <summary> 
@@ -66,7 +66,7 @@ namespace SpeedTestSvc
 		{
 			long iNextRunTime = 0;
 
-			while (bgb != null && bgb.GetShuttingDown() == false)
+			while (speedTest != null && speedTest.GetShuttingDown() == false)
 			{
 				System.Threading.Thread.Sleep(30000);
 
