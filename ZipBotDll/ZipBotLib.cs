@@ -630,8 +630,7 @@ namespace ZipBotDll
                         }
                         else
                         {
-                            string[] temp = new string[1]; temp[0] = compressFiles[j];
-                            list = temp;
+                            list = new string[] { compressFiles[j] };
                         }
 
                         // Maximum deflate level. It costs speed for size and applies to every
