@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Lays out what the vault server has for the login jobs (Login.loadStaticData(hash, reader),
+# Lays out what the vault server has for Login (Login.loadStaticData(hash, reader),
 # processUserInfo, overwriteBinFolder), after stubs/build.sh and dotnet build:
 #   DIR/connstr.ocx  the settings in version 2 format; connstr, saconnstr, imppassword, storagemode,
 #                    accesskeyid and accessprivatekeyid encrypted with MainLibrary.EncryptionUtils;
